@@ -140,6 +140,7 @@ namespace BrimeTix
                 using (Open.Checked(sql.Login("sa", "Secret1", "HVMS_COPY"), log.Add, out looked)) Assert.True(looked.ReadOnly);
                 var missing = Assert.Throws<SqlException>(() => Open.Checked(sql.Login("reader", "Read1", "NOPE"), log.Add, out looked));
                 Assert.Equal(4060, missing.Number);
+                Assert.StartsWith("Cannot open database \"NOPE\" requested by the login.", missing.Message);
             }
         }
 
