@@ -404,7 +404,7 @@ namespace BrimeTix
             if (Same(name, "sys.master_files"))
                 return all.SelectMany((d, i) => d.Files.SelectMany((f, k) => Rows("database_id", i + 1, "file_id", k + 1, "name", f[0], "type_desc", f[1] == "L" ? "LOG" : "ROWS", "physical_name", In(f[2]))));
             if (!Same(name, "INFORMATION_SCHEMA.COLUMNS")) throw new SqlError(208, "Invalid object name '" + name + "'.");
-            string[] primary = Find(db).Files.First(f => f[1] == "D");
+            string[] primary = all.First(d => Same(d.Name, db)).Files.First(f => f[1] == "D");
             return File.ReadAllLines(In(primary[2])).Select(Words).Where(f => f.Length > 2 && f[0] == "table").SelectMany(f => f.Skip(2).SelectMany((c, k) =>
                 Rows("TABLE_SCHEMA", f[1].Contains('.') ? f[1].Split('.')[0] : "dbo", "TABLE_NAME", f[1].Split('.').Last(),
                     "COLUMN_NAME", c.Split(':')[0], "ORDINAL_POSITION", k + 1, "DATA_TYPE", c.Contains(':') ? c.Split(':')[1] : "nvarchar")));
