@@ -62,12 +62,12 @@ namespace BrimeTix
 
             // Everything in this method runs against master over the one connection, which stays
             // open until the restore finishes.
-            using (var open = new SqlConnection(DatabaseConnections.ConnectionString(s, "master", false)))
+            using (var connection = new SqlConnection(DatabaseConnections.ConnectionString(s, "master", false)))
             {
-                open.Open();
+                connection.Open();
                 // The restore only goes ahead when the SQL Server reports this PC's machine name,
                 // so a connection string aimed at another server stops here.
-                string machine = Scalar(open, "SELECT CAST(SERVERPROPERTY('MachineName') AS nvarchar(128))");
+                string machine = Scalar(connection, "SELECT CAST(SERVERPROPERTY('MachineName') AS nvarchar(128))");
                 if (!string.Equals(machine, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("This SQL Server is on " + machine + ", not on this PC. The copy is only ever made in this PC's own SQL Server.");
 
@@ -75,7 +75,7 @@ namespace BrimeTix
                 var others = new List<string>();
                 // database_id above 4 leaves out master, tempdb, model and msdb. Any name with
                 // COPY is ignored, so earlier copies never block a refresh.
-                using (var cmd = new SqlCommand("SELECT name FROM sys.databases WHERE database_id > 4 ORDER BY name", open))
+                using (var cmd = new SqlCommand("SELECT name FROM sys.databases WHERE database_id > 4 ORDER BY name", connection))
                 using (var r = cmd.ExecuteReader())
                     while (r.Read())
                     {
@@ -107,14 +107,14 @@ namespace BrimeTix
                     if (!string.Equals(old, local, StringComparison.OrdinalIgnoreCase))
                         try { File.Delete(old); } catch { }
 
-                string home = Scalar(open, "SELECT CAST(SERVERPROPERTY('InstanceDefaultDataPath') AS nvarchar(400))");
+                string dataFolder = Scalar(connection, "SELECT CAST(SERVERPROPERTY('InstanceDefaultDataPath') AS nvarchar(400))");
                 // If InstanceDefaultDataPath comes back empty, master's primary data file tells us
                 // which folder the data files go in.
-                if (string.IsNullOrEmpty(home)) home = Path.GetDirectoryName(Scalar(open, "SELECT physical_name FROM sys.master_files WHERE database_id = 1 AND file_id = 1"));
+                if (string.IsNullOrEmpty(dataFolder)) dataFolder = Path.GetDirectoryName(Scalar(connection, "SELECT physical_name FROM sys.master_files WHERE database_id = 1 AND file_id = 1"));
 
                 // Restore each of HVMS's files, moving it into this PC's SQL Server's own data folder.
                 var files = new List<string[]>();
-                using (var cmd = new SqlCommand("RESTORE FILELISTONLY FROM DISK = @p", open))
+                using (var cmd = new SqlCommand("RESTORE FILELISTONLY FROM DISK = @p", connection))
                 {
                     cmd.Parameters.AddWithValue("@p", local);
                     // Reading the file list of a large backup can take a while, so it gets ten
@@ -131,9 +131,9 @@ namespace BrimeTix
                 // readers so that REPLACE can overwrite the copy.
                 sql.Append("IF DB_ID(@db) IS NOT NULL EXEC('ALTER DATABASE [" + name + "] SET SINGLE_USER WITH ROLLBACK IMMEDIATE'); ");
                 sql.Append("RESTORE DATABASE @db FROM DISK = @p WITH REPLACE, RECOVERY");
-                var cmd2 = new SqlCommand("", open);
-                cmd2.Parameters.AddWithValue("@db", name);
-                cmd2.Parameters.AddWithValue("@p", local);
+                var restore = new SqlCommand("", connection);
+                restore.Parameters.AddWithValue("@db", name);
+                restore.Parameters.AddWithValue("@p", local);
                 for (int i = 0; i < files.Count; i++)
                 {
                     // The files are named by their position. For example, a data file, a log and a
@@ -141,19 +141,19 @@ namespace BrimeTix
                     // HVMS_COPY_2.ndf in the instance's data folder.
                     string ext = files[i][1] == "L" ? ".ldf" : (i == 0 ? ".mdf" : ".ndf");
                     sql.Append(", MOVE @l" + i + " TO @f" + i);
-                    cmd2.Parameters.AddWithValue("@l" + i, files[i][0]);
-                    cmd2.Parameters.AddWithValue("@f" + i, Path.Combine(home, name + "_" + i + ext));
+                    restore.Parameters.AddWithValue("@l" + i, files[i][0]);
+                    restore.Parameters.AddWithValue("@f" + i, Path.Combine(dataFolder, name + "_" + i + ext));
                 }
                 // Once the restore is done, the copy goes back to MULTI_USER so the app can
                 // connect, then becomes READ_ONLY so no reader can change it.
                 sql.Append("; ALTER DATABASE [" + name + "] SET MULTI_USER; ALTER DATABASE [" + name + "] SET READ_ONLY WITH ROLLBACK IMMEDIATE;");
-                cmd2.CommandText = sql.ToString();
+                restore.CommandText = sql.ToString();
                 // A timeout of 0 means no limit, so a long restore is never cut off partway
                 // through.
-                cmd2.CommandTimeout = 0;
+                restore.CommandTimeout = 0;
                 log("Restoring into " + name + " on this PC (this can take a while)…");
                 var watch = Stopwatch.StartNew();
-                try { cmd2.ExecuteNonQuery(); }
+                try { restore.ExecuteNonQuery(); }
                 catch (SqlException ex)
                 {
                     // The known SQL error numbers are turned into plain advice. Any other error is
@@ -165,7 +165,7 @@ namespace BrimeTix
                     if (ex.Number == 3169) throw new InvalidOperationException("The backup comes from a newer SQL Server than the one on this PC. Install the same version or newer. (" + ex.Message + ")");
                     throw;
                 }
-                finally { cmd2.Dispose(); }
+                finally { restore.Dispose(); }
                 log("Copy refreshed from " + bak.Name + " in " + Math.Round(watch.Elapsed.TotalMinutes, 1).ToString(CultureInfo.InvariantCulture) + " min. It is read-only.");
             }
         }
@@ -180,10 +180,10 @@ namespace BrimeTix
         public static List<string> OtherDatabases(Settings s)
         {
             var rows = new List<string>();
-            using (var open = new SqlConnection(DatabaseConnections.ConnectionString(s, "master", false)))
+            using (var connection = new SqlConnection(DatabaseConnections.ConnectionString(s, "master", false)))
             {
-                open.Open();
-                using (var cmd = new SqlCommand("SELECT name FROM sys.databases WHERE database_id > 4 ORDER BY name", open))
+                connection.Open();
+                using (var cmd = new SqlCommand("SELECT name FROM sys.databases WHERE database_id > 4 ORDER BY name", connection))
                 using (var r = cmd.ExecuteReader())
                     while (r.Read())
                     {
