@@ -97,7 +97,7 @@ namespace BrimeTix
             {
                 // The using block disposes the connection at once; opening it successfully is the
                 // whole test.
-                SqlLoginInfo looked; using (Open.Checked(Read(), Folder.Log, out looked)) { }
+                SqlLoginInfo info; using (Open.Checked(Read(), Folder.Log, out info)) { }
                 Folder.Log("Connection works.");
             });
             mapBtn.Click += (a, b) => Run("Map", delegate()
@@ -166,12 +166,12 @@ namespace BrimeTix
         {
             Run("Refresh", delegate()
             {
-                Settings whose = Read();
-                var others = Copy.OtherDatabases(whose);
+                Settings settings = Read();
+                var others = Copy.OtherDatabases(settings);
                 string key = string.Join(",", others.ToArray());
                 // This is the same check that Copy.Refresh makes. Asking here first and saving the
                 // answer is what lets Refresh go ahead after the user presses Yes.
-                if (others.Count > 0 && key != whose.OtherDatabasesOk)
+                if (others.Count > 0 && key != settings.OtherDatabasesOk)
                 {
                     DialogResult ans = DialogResult.No;
                     Invoke(new Action(delegate()
@@ -182,9 +182,9 @@ namespace BrimeTix
                             "NORVOTEC Bridge", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
                     }));
                     if (ans != DialogResult.Yes) { Folder.Log("Refresh not started."); return; }
-                    whose.OtherDatabasesOk = key; whose.Save();
+                    settings.OtherDatabasesOk = key; settings.Save();
                 }
-                Copy.Refresh(whose, Folder.Log);
+                Copy.Refresh(settings, Folder.Log);
             });
         }
 

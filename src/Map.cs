@@ -16,8 +16,8 @@ namespace BrimeTix
                 + DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + "." };
             int tables = 0, columns = 0;
             string last = null;
-            SqlLoginInfo looked;
-            using (var c = Open.Checked(s, log, out looked))
+            SqlLoginInfo info;
+            using (var c = Open.Checked(s, log, out info))
             using (var cmd = new SqlCommand("SELECT TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME, DATA_TYPE FROM INFORMATION_SCHEMA.COLUMNS ORDER BY TABLE_SCHEMA, TABLE_NAME, ORDINAL_POSITION", c))
             using (var r = cmd.ExecuteReader())
                 while (r.Read())

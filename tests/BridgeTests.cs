@@ -75,8 +75,8 @@ namespace BrimeTix
                 Assert.Equal(new[] { "tuesday.bak" }, Directory.GetFiles(Copy.LocalFolder, "*.bak").Select(Path.GetFileName));
                 Assert.Contains("table dbo.Patients", File.ReadAllText(Path.Combine(sql.Data, "HVMS_COPY_0.mdf")));
                 Assert.True(File.Exists(Path.Combine(sql.Data, "HVMS_COPY_1.ldf")));
-                SqlLoginInfo looked;
-                using (Open.Checked(s, log.Add, out looked)) Assert.True(looked.ReadOnly);
+                SqlLoginInfo info;
+                using (Open.Checked(s, log.Add, out info)) Assert.True(info.ReadOnly);
             }
         }
 
@@ -120,8 +120,8 @@ namespace BrimeTix
             using (var sql = new StandIn())
             {
                 sql.Database("HVMS", "READ_WRITE", "file HVMS D\n");
-                SqlLoginInfo looked;
-                using (var c = Open.Checked(sql.Login("reader", "Read1", "HVMS"), log.Add, out looked))
+                SqlLoginInfo info;
+                using (var c = Open.Checked(sql.Login("reader", "Read1", "HVMS"), log.Add, out info))
                     Assert.Equal(System.Data.ConnectionState.Open, c.State);
                 Assert.Equal("Signed in to HVMS as reader. The database is writable; the login could change: nothing.", log.Single());
             }
@@ -134,11 +134,11 @@ namespace BrimeTix
             {
                 sql.Database("HVMS", "READ_WRITE", "file HVMS D\n");
                 sql.Database("HVMS_COPY", "READ_ONLY", "file HVMS D\n");
-                SqlLoginInfo looked;
-                var stop = Assert.Throws<InvalidOperationException>(() => Open.Checked(sql.Login("writer", "Write1", "HVMS"), log.Add, out looked));
+                SqlLoginInfo info;
+                var stop = Assert.Throws<InvalidOperationException>(() => Open.Checked(sql.Login("writer", "Write1", "HVMS"), log.Add, out info));
                 Assert.StartsWith("The login writer could change HVMS (db_datawriter, INSERT, UPDATE, DELETE).", stop.Message);
-                using (Open.Checked(sql.Login("sa", "Secret1", "HVMS_COPY"), log.Add, out looked)) Assert.True(looked.ReadOnly);
-                var missing = Assert.Throws<SqlException>(() => Open.Checked(sql.Login("reader", "Read1", "NOPE"), log.Add, out looked));
+                using (Open.Checked(sql.Login("sa", "Secret1", "HVMS_COPY"), log.Add, out info)) Assert.True(info.ReadOnly);
+                var missing = Assert.Throws<SqlException>(() => Open.Checked(sql.Login("reader", "Read1", "NOPE"), log.Add, out info));
                 Assert.Equal(4060, missing.Number);
                 Assert.StartsWith("Cannot open database \"NOPE\" requested by the login.", missing.Message);
             }
