@@ -152,14 +152,13 @@ namespace BrimeTix
         /// </summary>
         private Settings Read()
         {
-            Settings saved = null;
             Invoke(new Action(delegate()
             {
                 s.Mode = copyRb.Checked ? "copy" : "server"; s.Server = serverTb.Text.Trim(); s.Database = dbTb.Text.Trim();
                 s.Auth = sqlRb.Checked ? "sql" : "windows"; s.User = userTb.Text.Trim(); s.SetPassword(passTb.Text);
-                s.BackupFolder = backupTb.Text.Trim(); s.Save(); saved = s;
+                s.BackupFolder = backupTb.Text.Trim(); s.Save();
             }));
-            return saved;
+            return s;
         }
 
         private void RefreshClicked()
